@@ -131,9 +131,9 @@ public partial class DetailsWindow : Window
         PullingUp.ItemsSource = a?.PullingUp ?? new List<string>();
         PullingDown.ItemsSource = a?.PullingDown ?? new List<string>();
         ConfidenceText.Text = a?.ConfidenceNote ?? "";
-        // Only headlines from the last 7 days, at most 8 in total and at most 3 per domain.
+        // Only headlines from the last 7 days, at most 8 in total and at most 3 per source.
         var head = PublicData.Diverse(
-            headlines.Where(h => h.Date > now.AddDays(-7)), take: 8, maxPerDomain: 3)
+            headlines.Where(h => h.Date > now.AddDays(-7)), n: 8, perSource: 3)
             .Select(h => new HeadlineRow(h)).ToList();
         HeadlineList.ItemsSource = head;
         NoHeadlinesText.Visibility = head.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
