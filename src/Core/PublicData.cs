@@ -26,12 +26,30 @@ public static class PublicData
             PooledConnectionLifetime = TimeSpan.FromMinutes(5),
             PooledConnectionIdleTimeout = TimeSpan.FromSeconds(30),
         };
+        // A non-empty PDOOM_SOURCES_URL sends every request to a stand-in for the public sources
+        // at that address instead.
+        HttpMessageHandler outer = Environment.GetEnvironmentVariable("PDOOM_SOURCES_URL") is { Length: > 0 } b
+            ? new SourcesRedirect(b, handler) : handler;
         // The 30-second client timeout is an upper limit. The shorter per-source deadlines in
         // Bounded cancel sooner.
-        var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+        var client = new HttpClient(outer) { Timeout = TimeSpan.FromSeconds(30) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd(
             "PDoomTray/1.0 (+https://maker.example; contact@maker.example)");
         return client;
+    }
+
+    /// <summary>
+    /// Rewrites https://host/path?query to {base}/host/path?query, so that one local server can
+    /// answer for every source.
+    /// </summary>
+    private sealed class SourcesRedirect(string baseUrl, HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var u = request.RequestUri!;
+            request.RequestUri = new Uri(baseUrl.TrimEnd('/') + "/" + u.Host + u.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
     }
 
     public sealed record WikiRevision(long Id, DateTimeOffset Time, string Wikitext);
