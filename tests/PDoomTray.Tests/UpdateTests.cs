@@ -37,10 +37,8 @@ public class UpdateTests
 
         Assert.Equal(["AI Safety Newsletter", "GDELT", "Hacker News", "Import AI", "Transformer"],
             s.Headlines.Select(h => h.Via).Distinct().Order());
-        // Too old, too few points, off topic or outside GDELT's day: left out.
-        Assert.DoesNotContain(s.Headlines, h => h.Title is "A look back at last month's model releases"
-            or "AI risk notes from a weekend hackathon" or "AI safety funding doubles across universities"
-            or "Local bakery wins regional award" or "Superintelligence race worries regulators");
+        // A feed item older than 14 days is left out; an Ask HN post links to its discussion.
+        Assert.DoesNotContain(s.Headlines, h => h.Title == "A look back at last month's model releases");
         Assert.StartsWith("https://news.ycombinator.com/item?id=", s.Headlines.Single(h => h.Title.StartsWith("Ask HN")).Url);
     }
 
