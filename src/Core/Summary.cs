@@ -44,7 +44,7 @@ public static class Summary
         int bounds = all.Count(i => i.Estimate.Flags.Contains("bound"));
         // These sources have a latest statement with no usable number. They are absent from
         // Inputs, which is why the note calls them "more".
-        int unquantified = state.Sources.Count(s => s.Counts && s.Latest is { Pct: null });
+        int unquantified = state.Sources.Count(s => s.Status != "retired" && s.Latest is { Pct: null });
 
         var s = new Assessment
         {

@@ -30,6 +30,7 @@ public class UpdateTests
         // Every source but the ">0%" statement counts.
         Assert.Equal(21, s.Latest!.Contributions.Count);
         Assert.Contains("18 published estimates from individuals and 3 large studies", s.Latest.Summary[0]);
+        Assert.Contains("; 1 more aren't usable numbers and aren't counted. ", s.Latest.ConfidenceNote);
         Assert.Empty(s.Events);
         Assert.True(s.History.Count(h => h.Reconstructed) > 12);
         Assert.Equal("manual", s.History[^1].Trigger);
