@@ -55,7 +55,9 @@ public sealed class Engine
                 lock (_gate) { _state.LastError = warning; _state.LastErrorTime = warning == null ? null : System.DateTimeOffset.Now; }
                 return warning == null;
             }
-            catch (Exception ex) when (ex is not System.OperationCanceledException)
+            // A request's own timeout is a TaskCanceledException too; only the caller's cancellation
+            // passes through.
+            catch (Exception ex) when (ex is not System.OperationCanceledException || !ct.IsCancellationRequested)
             {
                 Log.Write($"{kind} failed: {ex}");
                 lock (_gate) { _state.LastError = Friendly(ex); _state.LastErrorTime = System.DateTimeOffset.Now; }
@@ -90,7 +92,7 @@ public sealed class Engine
         PublicData.WikiRevision rev = null;
         // Wikipedia failing is not fatal. The update continues with the stored estimates and
         // returns a warning.
-        try { rev = await wikiTask; } catch (Exception ex) when (ex is not System.OperationCanceledException) { Log.Write("Wikipedia: " + ex); warning = "Couldn't reach Wikipedia, so this update used the last known estimates."; }
+        try { rev = await wikiTask; } catch (Exception ex) when (ex is not System.OperationCanceledException || !ct.IsCancellationRequested) { Log.Write("Wikipedia: " + ex); warning = "Couldn't reach Wikipedia, so this update used the last known estimates."; }
 
         var news = await newsTask;
 

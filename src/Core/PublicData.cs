@@ -176,7 +176,7 @@ public static class PublicData
         return result;
     }
 
-    private static readonly Regex AiTerm = new Regex(@"\b(ai|agi|asi|a\.i\.|artificial intelligence|superintelligen\w*|openai|anthropic|deepmind|llms?|frontier models?|chatbots?)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex AiTerm = new Regex(@"\b(ai|agi|asi|a\.i(?=\.)|artificial intelligence|superintelligen\w*|openai|anthropic|deepmind|llms?|frontier models?|chatbots?)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex RiskTerm = new Regex(@"\b(safety|safe|risks?|existential|extinction|doom|alignment|aligned|catastroph\w*|threats?|danger\w*|regulat\w*|bills?|laws?|acts?|ban|pause|misuse|weapons?|bio\w*|cyber\w*|security|control|oversight|treaty|accord|governance)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -194,11 +194,11 @@ public static class PublicData
         // keep earlier results if it wants them to stay visible.
         if (resp.StatusCode == HttpStatusCode.NotModified) return new List<Headline>();
         resp.EnsureSuccessStatusCode();
-        // Store the ETag only after a successful status, so an error page never becomes the
-        // validator for the next request.
-        if (resp.Headers.ETag is { } e) etags[url] = e.ToString();
         var xml = await resp.Content.ReadAsStringAsync(ct);
         var doc = XDocument.Parse(xml);
+        // Store the ETag only after a successful status and a body that parsed, so an error page
+        // or a broken body never becomes the validator for the next request.
+        if (resp.Headers.ETag is { } e) etags[url] = e.ToString();
         var list = new List<Headline>();
         foreach (var item in doc.Descendants("item"))
         {

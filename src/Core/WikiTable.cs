@@ -156,7 +156,7 @@ public static class WikiTable
         // still gives "Dan Hendrycks".
         string name = m.Success
             ? m.Groups[1].Value.Trim() + " " + m.Groups[2].Value.Trim()
-            : Regex.Match(cell, @"\[\[([^\]|]+)\|([^\]]{1,3})\]\]") is { Success: true } fl
+            : Regex.Match(cell, @"\[\[([^\]|]+)\|([^\]]+)\]\]") is { Success: true } fl
                 ? fl.Groups[1].Value
                 : CleanMarkup(cell);
         return Regex.Replace(name, @"\s+", " ").Trim();
@@ -238,7 +238,7 @@ public static class WikiTable
     // "not preceded by another pipe" wrongly matched mid-content and — worse —
     // backtracked to split INSIDE a single-pipe piped link, truncating cells
     // mid-markup and leaking fragments.
-    private static readonly Regex CellAttrs = new(@"^\s*((?:[a-zA-Z-]+\s*=\s*""[^""]*""\s*)+)\|(?!\|)(.*)$",
+    private static readonly Regex CellAttrs = new(@"^\s*((?:[a-zA-Z-]+\s*=\s*(?:""[^""]*""|[^\s""|{}\[\]]+)\s*)+)\|(?!\|)(.*)$",
         RegexOptions.Compiled | RegexOptions.Singleline);
     /// <summary>
     /// Excluding '/' from the attributes keeps self-closing back-references out, so only refs with
@@ -246,8 +246,8 @@ public static class WikiTable
     /// </summary>
     private static readonly Regex RefDef = new(@"<ref\b([^>/]*)>(.*?)</ref>", RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase);
     /// <summary>
-    /// Quotes are optional and the name stops at whitespace, '/' or '&gt;', so a quoted name
-    /// containing spaces keeps only its first word.
+    /// Quotes are optional: a quoted name runs to the closing quote, spaces included, and an
+    /// unquoted one stops at whitespace, '/' or '&gt;'.
     /// </summary>
-    private static readonly Regex NameAttr = new(@"name\s*=\s*""?([^""\s/>]+)""?", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+    private static readonly Regex NameAttr = new(@"name\s*=\s*(?:""(?<1>[^""]+)""|(?<1>[^""\s/>]+))", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 }

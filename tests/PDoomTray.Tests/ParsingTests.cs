@@ -58,6 +58,12 @@ public class WikiTableTests
         | {{circa|10%}}<ref name="ey"/>
         | March 2024
         | Writer
+        |-
+        | [[Geoffrey Hinton|Hinton]]
+        | Interview
+        | align=center | 10–20%
+        | 2024
+        | Researcher
         |}
         """;
 
@@ -66,7 +72,9 @@ public class WikiTableTests
     {
         var rows = WikiTable.Parse(Page.Replace("\r\n", "\n"));
 
-        Assert.Equal(["Dan Hendrycks", "Eliezer Yudkowsky", "Ada Lovelace"], rows.Select(r => r.Name));
+        // A piped link keeps its target, and an unquoted cell attribute is split off.
+        Assert.Equal(["Dan Hendrycks", "Eliezer Yudkowsky", "Ada Lovelace", "Geoffrey Hinton"], rows.Select(r => r.Name));
+        Assert.Equal("10–20%", rows[3].ValueText);
 
         var dan = rows[0];
         Assert.Equal("80%", dan.ValueText);

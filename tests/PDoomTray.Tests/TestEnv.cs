@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
 using PublicSources;
 
 // The tests share one data folder (Store.Dir is read once), so they don't run in parallel.
@@ -57,9 +60,37 @@ static class TestEnv
 
     public static void StopSources() => _sources.Dispose();
 
+    /// <summary>
+    /// Until <see cref="StartSources"/>, a bare TCP server holds the stand-in's port: with no
+    /// reply it never answers, else it sends the raw <paramref name="reply"/> to requests for
+    /// <paramref name="path"/> and closes every other connection.
+    /// </summary>
+    public static void ReplaceSources(string? path = null, string? reply = null)
+    {
+        StopSources();
+        var raw = new TcpListener(IPAddress.Loopback, _port);
+        raw.Start();
+        _stopRaw = raw.Stop;
+        if (reply != null) _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await raw.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var reader = new StreamReader(stream);
+                var head = await reader.ReadLineAsync();
+                while (await reader.ReadLineAsync() is { Length: > 0 }) { }
+                if (head!.Contains(" " + path + " ")) await stream.WriteAsync(Encoding.UTF8.GetBytes(reply));
+            }
+        });
+    }
+    static Action? _stopRaw;
+
     /// <summary>Starts the stand-in, on the same port as before once there was one.</summary>
     public static void StartSources()
     {
+        _stopRaw?.Invoke();
+        _stopRaw = null;
         _sources = new SourcesServer(SourcesDir, _port);
         _port = new Uri(_sources.BaseUrl).Port;
     }

@@ -83,13 +83,15 @@ public class UpdateTests
         Assert.StartsWith("This week: 1 new, 1 revised and 1 removed estimates; 1 source finished probation.", summary);
     }
 
-    [Fact]
-    public async Task WithWikipediaUnreachableTheUpdateStillPools()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // the sources accept the connection and never answer, until the requests time out
+    public async Task WithWikipediaUnreachableTheUpdateStillPools(bool silent)
     {
         var engine = await FirstUpdate();
         var points = engine.Read(s => s.History.Count);
 
-        TestEnv.StopSources();
+        if (silent) TestEnv.ReplaceSources(); else TestEnv.StopSources();
         try { Assert.False(await engine.RunAsync(JobKind.Update, "manual")); }
         finally { TestEnv.StartSources(); }
 
@@ -97,6 +99,24 @@ public class UpdateTests
         Assert.Equal("Couldn't reach Wikipedia, so this update used the last known estimates.", error);
         Assert.Equal(21, latest!.Contributions.Count);
         Assert.Equal(points + 1, after);
+    }
+
+    [Fact]
+    public async Task AFeedThatCouldNotBeReadIsFetchedInFullNextTime()
+    {
+        const string feed = "https://www.transformernews.ai/feed";
+        var etag = (await FirstUpdate()).Read(s => s.FeedETags[feed]);
+        TestEnv.Reset();
+        var engine = new Engine();
+
+        // The feed answers with the ETag of its current items, but the body breaks off.
+        TestEnv.ReplaceSources("/www.transformernews.ai/feed",
+            $"HTTP/1.1 200 OK\r\nETag: {etag}\r\nContent-Type: application/rss+xml\r\nConnection: close\r\n\r\n<rss><channel><item>");
+        try { Assert.False(await engine.RunAsync(JobKind.Update, "manual")); }
+        finally { TestEnv.StartSources(); }
+        Assert.True(await engine.RunAsync(JobKind.Update, "manual"));
+
+        Assert.Contains(engine.Read(s => s.Headlines.ToList()), h => h.Via == "Transformer");
     }
 
     [Fact]
