@@ -47,7 +47,7 @@ internal static class TrayIconRenderer
         // The taskbar is light or dark independently of the app theme, so the
         // fill must track what it is drawn on, not our own setting.
         using var brush = new SolidBrush((darkTaskbar ?? Native.IsTaskbarDark()) ? Color.White : Color.FromArgb(24, 24, 24));
-        var family = new FontFamily("Segoe UI");
+        using var family = new FontFamily("Segoe UI");
         using var glyphs = Glyphs(Label(pct), family);
         using var reference = Glyphs("88", family);
         var refBounds = reference.GetBounds();

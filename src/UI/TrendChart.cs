@@ -86,8 +86,9 @@ public sealed class TrendChart : FrameworkElement
         foreach (var (t, label) in TimeTicks(t0, t1, plot.Width))
         {
             var ft = Text(label, 11, _pal.TextMuted, dpi);
-            // Labels stay within 4px of the plot edges.
-            var x = Math.Clamp(X(t) - ft.Width / 2, plot.Left - 4, plot.Right - ft.Width + 4);
+            // Labels stay within 4px of the plot edges; on a plot narrower than the label, the left
+            // edge wins.
+            var x = Math.Max(plot.Left - 4, Math.Min(X(t) - ft.Width / 2, plot.Right - ft.Width + 4));
             dc.DrawText(ft, new Point(x, plot.Bottom + 8));
         }
 
@@ -263,8 +264,9 @@ public sealed class TrendChart : FrameworkElement
     /// </summary>
     private static string Signed(double v) => (v >= 0 ? "+" : "−") + Math.Abs(v).ToString("0.0#");
 
+    // The 0.25 and 2.5 steps need one decimal more than their neighbours, or 7.5% reads as 8%.
     private static string FormatPct(double v, double step) =>
-        step < 1 ? v.ToString("0.0") + "%" : v.ToString("0") + "%";
+        step < 1 ? v.ToString(step == 0.25 ? "0.00" : "0.0") + "%" : v.ToString(step == 2.5 ? "0.0" : "0") + "%";
 
     /// <summary>
     /// Pads the data range by 12% of its span on each side (at least 0.5 points, so a flat series
