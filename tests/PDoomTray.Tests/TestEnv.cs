@@ -21,6 +21,7 @@ static class TestEnv
     static readonly string SampleDir = Path.Combine(AppContext.BaseDirectory, "data");
     static SourcesServer _sources = null!;
     static int _port;
+    static TcpListener? _raw;
 
     [ModuleInitializer]
     internal static void Init()
@@ -68,9 +69,8 @@ static class TestEnv
     public static void ReplaceSources(string? path = null, string? reply = null)
     {
         StopSources();
-        var raw = new TcpListener(IPAddress.Loopback, _port);
+        var raw = _raw = new TcpListener(IPAddress.Loopback, _port);
         raw.Start();
-        _stopRaw = raw.Stop;
         if (reply != null) _ = Task.Run(async () =>
         {
             while (true)
@@ -84,13 +84,12 @@ static class TestEnv
             }
         });
     }
-    static Action? _stopRaw;
 
     /// <summary>Starts the stand-in, on the same port as before once there was one.</summary>
     public static void StartSources()
     {
-        _stopRaw?.Invoke();
-        _stopRaw = null;
+        _raw?.Stop();
+        _raw = null;
         _sources = new SourcesServer(SourcesDir, _port);
         _port = new Uri(_sources.BaseUrl).Port;
     }
