@@ -225,7 +225,7 @@ public sealed class Engine
         return changes;
     }
 
-    private void LogEvent(Change c, List<Aggregator.Input> inputs, Aggregator.Result now_, System.DateTimeOffset now)
+    private void LogEvent(Change c, List<Aggregator.Input> inputs, Aggregator.Result result, System.DateTimeOffset now)
     {
         // Impact: how far the pooled value moved because of THIS change, holding everything else.
         var without = inputs.Where(i => i.Source.Id != c.Source.Id).ToList();
@@ -239,7 +239,7 @@ public sealed class Engine
             without.Add(new Aggregator.Input(c.Source, c.Source.Latest, c.PreviousStatus == "probation"));
         var beforeResult = Aggregator.Compute(without, now);
         // With no pool to compare against, the impact is 0 and it is recorded as direction +1.
-        var impact = beforeResult != null ? now_.Value - beforeResult.Value : 0;
+        var impact = beforeResult != null ? result.Value - beforeResult.Value : 0;
 
         var note = c.Source.Latest?.Note; var stated = (c.Source.Latest as Estimate)?.StatementDate;
         var footnote = note is { Length: > 0 } ? $" Footnote: {note}." : "";
@@ -322,7 +322,7 @@ public sealed class Engine
             // Back-filled points are excluded so the weekly comparison uses a value that was
             // actually recorded.
             var before = _state.History.LastOrDefault(h => !h.Reconstructed && h.Time <= now.AddDays(-7));
-            _state.LastReviewSummary = $"This week: {dv(week, "new")} new, {dv(week, "revised")} revised and {dv(week, "removed")} removed estimates; " +
+            _state.LastReviewSummary = $"This week: {CountOfKind(week, "new")} new, {CountOfKind(week, "revised")} revised and {CountOfKind(week, "removed")} removed estimates; " +
                 $"{graduated.Count} {(graduated.Count == 1 ? "source" : "sources")} finished probation." +
                 (before == null ? "" : $" The pooled value moved from {before.Value:0.0}% to {result.Value:0.0}%.");
 
@@ -402,7 +402,7 @@ public sealed class Engine
     /// letters share an id.
     /// </summary>
     private static string Slug(string s) => Regex.Replace(s.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
-    internal static string dv(List<DoomEvent> evs, string kind) => evs.Count(e => e.Kind == kind).ToString();
+    internal static string CountOfKind(List<DoomEvent> evs, string kind) => evs.Count(e => e.Kind == kind).ToString();
 
     private sealed record Change(string Kind, Source Source, Estimate Previous, string PreviousStatus);
 }

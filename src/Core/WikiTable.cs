@@ -107,7 +107,7 @@ public static class WikiTable
             // into the figure as written.
             string value = CleanMarkup(ExpandValueTemplates(Placeholder.Replace(valueCell, "")));
             var date = TryDate(CleanMarkup(cells[3].content));
-            bool estimate = false;
+            bool dateFromCitation = false;
             if (date is null)
             {
                 // Some editors move the date out of the table row into the
@@ -121,9 +121,9 @@ public static class WikiTable
                 if (m is { Success: true })
                 {
                     date = TryDate(m.Groups[1].Value.Trim());
-                    // Estimate marks a date borrowed from a citation rather than one stated in the
+                    // The flag marks a date borrowed from a citation rather than one stated in the
                     // date cell.
-                    estimate = date.HasValue;
+                    dateFromCitation = date.HasValue;
                 }
             }
             string source = CleanMarkup(cells[4].content);
@@ -133,7 +133,7 @@ public static class WikiTable
             // no http(s) url= parameter is present.
             string? linkUrl = citeUrl is { Success: true } ? citeUrl.Groups[1].Value : null;
 
-            rows.Add(new WikiRow(name, value, date, estimate, source,
+            rows.Add(new WikiRow(name, value, date, dateFromCitation, source,
                 urls.Count > 0 ? string.Join(" ", urls) : null, linkUrl));
         }
         return rows;
