@@ -241,7 +241,7 @@ public sealed class Engine
         // With no pool to compare against, the impact is 0 and it is recorded as direction +1.
         var impact = beforeResult != null ? result.Value - beforeResult.Value : 0;
 
-        var note = c.Source.Latest?.Note; var stated = (c.Source.Latest as Estimate)?.StatementDate;
+        var note = c.Source.Latest?.Note; var stated = c.Source.Latest?.StatementDate;
         var footnote = note is { Length: > 0 } ? $" Footnote: {note}." : "";
         var dated = stated.HasValue ? $" Stated {stated:MMM d, yyyy}." : "";
         var (title, summary) = c.Kind switch

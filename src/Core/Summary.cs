@@ -46,7 +46,7 @@ public static class Summary
         // Inputs, which is why the note calls them "more".
         int unquantified = state.Sources.Count(s => s.Status != "retired" && s.Latest is { Pct: null });
 
-        var s = new Assessment
+        return new Assessment
         {
             Time = now,
             Value = r.Value,
@@ -61,7 +61,6 @@ public static class Summary
                 + ". Treat this as a summary of stated opinion, not a forecast.",
             Contributions = r.Contributions,
         };
-        return s;
     }
 
     /// <summary>What happened over the past week, or since tracking began.</summary>

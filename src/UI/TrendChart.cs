@@ -45,7 +45,6 @@ public sealed class TrendChart : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        const double pad_l = PadL, pad_r = PadR, pad_t = PadT, pad_b = PadB;
         var w = ActualWidth; var h = ActualHeight;
         if (w < 80 || h < 60) return;
         var dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
@@ -60,7 +59,7 @@ public sealed class TrendChart : FrameworkElement
             return;
         }
 
-        var plot = new Rect(pad_l, pad_t, Math.Max(10, w - pad_l - pad_r), Math.Max(10, h - pad_t - pad_b));
+        var plot = new Rect(PadL, PadT, Math.Max(10, w - PadL - PadR), Math.Max(10, h - PadT - PadB));
         var t0 = _points[0].Time;
         var t1 = _points[^1].Time;
         // Also keeps the time span non-zero for the X mapping below.
@@ -162,8 +161,7 @@ public sealed class TrendChart : FrameworkElement
                 lines.Add((nearest.Reconstructed
                     ? $"{nearest.Time:MMMM yyyy} · reconstructed from statement dates"
                     : $"{nearest.Time:MMM d, yyyy h:mm tt}", false));
-                var spread = $"Middle half of estimates: {nearest.Low:0.#}–{nearest.High:0.#}%";
-                lines.Add((spread, false));
+                lines.Add(($"Middle half of estimates: {nearest.Low:0.#}–{nearest.High:0.#}%", false));
             }
             DrawTooltip(dc, lines, m, new Rect(0, 0, w, h), dpi);
         }
