@@ -96,7 +96,7 @@ public static class Aggregator
         var decay = Math.Max(RecencyFloor, Math.Pow(0.5, ageYears / RecencyHalfLifeYears));
         var w = i.Source.Weight * decay;
         if (i.Probation) w *= ProbationFactor;
-        if (i.Source.IsAggregate) w *= 4;
+        if (i.Source.IsAggregate) w *= Rules.AggregateFactor;
         return w;
     }
 

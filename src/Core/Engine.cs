@@ -254,7 +254,7 @@ public sealed class Engine
         _state.Events.Add(new DoomEvent
         {
             Date = now, Kind = c.Kind, SourceId = c.Source.Id, Title = title, Summary = summary.Trim(),
-            Url = c.Source.Latest?.Url ?? "https://en.wikipedia.org/wiki/P(doom)",
+            Url = c.Source.Latest?.Url ?? PublicData.WikiUrl,
             ImpactPts = impact, Direction = impact >= 0 ? 1 : -1,
             Magnitude = Math.Abs(impact) >= 1.0 ? "major" : Math.Abs(impact) >= 0.3 ? "moderate" : "minor",
             Headlines = RecentHeadlines(now, 3),

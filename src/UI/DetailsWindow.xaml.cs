@@ -260,9 +260,7 @@ public partial class DetailsWindow : Window
         });
 
         H("What the number means");
-        P("The probability that advanced AI causes human extinction, or an equally permanent and drastic "
-          + "curtailment of humanity's future (an existential catastrophe). Most sources mean \"by 2100\" or "
-          + "\"this century\"; where a source states a different horizon or a condition, the Sources tab flags it.");
+        P(Text.Definition);
 
         H("Where the estimates come from");
         P("Wikipedia's P(doom) article keeps a table of estimates that named people have stated publicly, each "
@@ -277,13 +275,13 @@ public partial class DetailsWindow : Window
 
         H("How sources are weighted");
         P($"Each source gets four scores from visible rules, based on how Wikipedia describes them and how the "
-          + $"estimate is stated: forecasting track record ({0.35:P0}), "
-          + $"expertise ({0.25:P0}), how clear and specific the statement is ({0.2:P0}), "
-          + $"and independence ({0.2:P0}). Leading an AI company or an AI-risk organisation "
+          + $"estimate is stated: forecasting track record ({Rules.WTrack:P0}), "
+          + $"expertise ({Rules.WExpertise:P0}), how clear and specific the statement is ({Rules.WMethod:P0}), "
+          + $"and independence ({Rules.WIndependence:P0}). Leading an AI company or an AI-risk organisation "
           + $"lowers independence, in either direction. Hover a row in the Sources tab to see every reason.");
         P($"Large studies count as 4 individual estimates. Older statements count for "
-          + $"less (half weight after 3 years, never below {0.2:P0}). "
-          + $"New people added to the table count at {0.5:P0} weight for four weeks; the "
+          + $"less (half weight after 3 years, never below {Aggregator.RecencyFloor:P0}). "
+          + $"New people added to the table count at {Aggregator.ProbationFactor:P0} weight for four weeks; the "
           + $"weekly review promotes them.");
 
         H("How the number is computed");
@@ -300,8 +298,7 @@ public partial class DetailsWindow : Window
           + "reflects who its editors have recorded. Treat the number as a structured summary of stated "
           + "opinion, not a measurement or a forecast. The rules are in the app's source code "
           + "(Core/Rules.cs).");
-        P("Estimates from Wikipedia's P(doom) article (CC BY-SA 4.0) and published studies. Headlines via the "
-          + "Transformer, AI Safety Newsletter and Import AI newsletters, Hacker News and GDELT.");
+        P(Text.DataCredit);
     }
 
     // ==================================================================
@@ -430,7 +427,7 @@ public partial class DetailsWindow : Window
             Status = s.Status;
             // Prefers the estimate's link, then the source's, then the article itself. A string
             // that isn't an absolute URI leaves Url null.
-            Url = Uri.TryCreate(e?.Url ?? s.Url ?? "https://en.wikipedia.org/wiki/P(doom)", UriKind.Absolute, out var u) ? u : null;
+            Url = Uri.TryCreate(e?.Url ?? s.Url ?? PublicData.WikiUrl, UriKind.Absolute, out var u) ? u : null;
             // Null lines, such as an empty footnote, are dropped. The "" entry leaves a blank line
             // before the reasons.
             Tip = string.Join("\n", new[]

@@ -49,9 +49,7 @@ public partial class SettingsWindow : Window
         StartupBox.IsChecked = Native.StartsWithWindows;
         TrayVisibleBox.IsChecked = s.KeepTrayVisible;
 
-        DataText.Text = "Estimates from Wikipedia's P(doom) article (CC BY-SA 4.0) and " +
-                        "published studies. Headlines via the Transformer, AI Safety Newsletter " +
-                        "and Import AI newsletters, Hacker News and GDELT. No account or key is " +
+        DataText.Text = Text.DataCredit + " No account or key is " +
                         "needed, and nothing about you is sent anywhere: the app only downloads " +
                         "public pages. Everything it stores stays in the data folder on this PC.";
     }
